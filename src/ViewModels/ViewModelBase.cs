@@ -1,0 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace MinecraftConnectTool.ViewModels
+{
+    /// <summary>
+    /// Base of the view models; ObservableObject serves SetProperty and property change events.
+    /// </summary>
+    public class ViewModelBase : ObservableObject
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WpfExample;
+
+public partial class App : Application
+{
+}
