@@ -63,4 +63,22 @@ public class InviteSettingsTests
         }
         Assert.Equal(before, File.ReadAllText(SettingsService.FilePath));
     }
+
+    [Fact]
+    public void PermanentAndDailyCodesRepeatWhileEachStartGivesANewOne()
+    {
+        TestEnvironment.ResetSettings();
+        string permanent = InviteSettings.NextHintCode(InviteSettings.Permanent, "");
+        Assert.Matches("^[0-9]{8}FO$", permanent);
+        Assert.Equal(permanent, InviteSettings.NextHintCode(InviteSettings.Permanent, ""));
+        Assert.Contains(permanent, File.ReadAllText(SettingsService.FilePath));
+
+        string daily = InviteSettings.NextHintCode(InviteSettings.Daily, "");
+        Assert.Equal(daily, InviteSettings.NextHintCode(InviteSettings.Daily, ""));
+
+        string first = InviteSettings.NextHintCode(InviteSettings.EachStart, "");
+        string second = InviteSettings.NextHintCode(InviteSettings.EachStart, "");
+        Assert.Matches("^[0-9]{8}$", second);
+        Assert.NotEqual(first, second);
+    }
 }
