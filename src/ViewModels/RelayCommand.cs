@@ -50,8 +50,10 @@ namespace MinecraftConnectTool.ViewModels
             // finish.
             if (_executeAsync != null)
             {
-                // Fire-and-forget; the caller is responsible for guarding re-entry.
-                _ = _executeAsync();
+                // The caller is responsible for guarding re-entry. Observe awaits the task, so a
+                // fault is rethrown on the caller's dispatcher, as a synchronous command's is.
+                Observe(_executeAsync());
+                static async void Observe(Task task) => await task;
             }
             else
             {

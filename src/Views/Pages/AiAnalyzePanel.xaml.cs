@@ -98,14 +98,15 @@ namespace MinecraftConnectTool.Views.Pages
                     sw.Stop();
                     string responseBody = await response.Content.ReadAsStringAsync();
 
-                    // The body is parsed before the status is checked, so a non-JSON body, even on
-                    // an error status, ends in the general catch.
-                    JObject json = JObject.Parse(responseBody);
+                    // The status is checked before the body is parsed, so an error status shows its
+                    // body as sent; a non-JSON body on a success status ends in the general catch.
                     if (!response.IsSuccessStatusCode)
                     {
                         Dispatcher.Invoke(() => ShowError($"请求失败: {response.StatusCode}\n{responseBody}"));
                         return;
                     }
+
+                    JObject json = JObject.Parse(responseBody);
 
                     if (!json.Value<bool>("success"))
                     {

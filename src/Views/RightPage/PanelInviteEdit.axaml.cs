@@ -28,10 +28,9 @@ public partial class PanelInviteEdit : UserControl
         var backButton = this.FindControl<Button>("BackButton");
         if (backButton != null)
         {
-            backButton.Click += (s, ev) =>
-            {
-                CloseRequested?.Invoke(this, EventArgs.Empty);
-            };
+            // Removed first, so a panel loaded again keeps one handler.
+            backButton.Click -= OnBackClick;
+            backButton.Click += OnBackClick;
         }
 
         // 加载设置
@@ -41,4 +40,6 @@ public partial class PanelInviteEdit : UserControl
             viewModel.LoadSettings();
         }
     }
+
+    private void OnBackClick(object? sender, RoutedEventArgs e) => CloseRequested?.Invoke(this, EventArgs.Empty);
 }
