@@ -26,13 +26,13 @@ public class InviteSettingsTests
         var panel = OpenPanel();
         panel.SelectedCodeUpdateIndex = InviteSettings.Custom;
         Assert.True(panel.IsCustomCodeInputVisible);
-        panel.CustomNode = "ABCD1234";
+        panel.CustomCode = "ABCD1234";
         Assert.True(panel.IsSaveCodeButtonVisible);
         panel.SaveCustomCodeCommand.Execute(null);
 
         var again = OpenPanel();
         Assert.Equal(InviteSettings.Custom, again.SelectedCodeUpdateIndex);
-        Assert.Equal("ABCD1234FO", again.CustomNode);
+        Assert.Equal("ABCD1234FO", again.CustomCode);
         Assert.False(again.IsSaveCodeButtonVisible);
         Assert.Equal("自定义提示码已启用", again.HostBadgeText);
     }
@@ -48,7 +48,7 @@ public class InviteSettingsTests
         var panel = OpenPanel();
         if (field == "code")
         {
-            panel.CustomNode = text;
+            panel.CustomCode = text;
             panel.SaveCustomCodeCommand.Execute(null);
             Assert.True(panel.IsCustomCodeStatusVisible);
             Assert.Contains("至少", panel.CustomCodeStatusText);

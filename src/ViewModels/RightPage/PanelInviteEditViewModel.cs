@@ -28,9 +28,9 @@ public partial class PanelInviteEditViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSaveCodeButtonVisible))]
-    private string _customNode = "";
+    private string _customCode = "";
 
-    public bool IsSaveCodeButtonVisible => CustomNode != InviteSettings.CustomCode;
+    public bool IsSaveCodeButtonVisible => CustomCode != InviteSettings.CustomCode;
 
     [ObservableProperty] private string _customCodeStatusText = "";
     [ObservableProperty] private bool _isCustomCodeStatusVisible;
@@ -56,7 +56,7 @@ public partial class PanelInviteEditViewModel : ViewModelBase
     {
         _loading = true;
         SelectedCodeUpdateIndex = InviteSettings.CodeUpdateMode;
-        CustomNode = InviteSettings.CustomCode;
+        CustomCode = InviteSettings.CustomCode;
         UseCustomPort = InviteSettings.UseCustomPort;
         CustomPort = SavedPortText();
         _loading = false;
@@ -82,7 +82,7 @@ public partial class PanelInviteEditViewModel : ViewModelBase
     [RelayCommand]
     private void SaveCustomCode()
     {
-        string code = CustomNode.Trim();
+        string code = CustomCode.Trim();
         if (code.Length < MinCodeLength)
         {
             CustomCodeStatusText = $"提示码至少需要{MinCodeLength}位";
@@ -94,7 +94,7 @@ public partial class PanelInviteEditViewModel : ViewModelBase
             code += InviteSettings.PermanentMark;
         }
         InviteSettings.CustomCode = code;
-        CustomNode = code;
+        CustomCode = code;
         OnPropertyChanged(nameof(IsSaveCodeButtonVisible));
         IsCustomCodeStatusVisible = false;
         UpdateBadges();
