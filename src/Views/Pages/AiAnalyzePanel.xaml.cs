@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
@@ -225,11 +226,11 @@ namespace MinecraftConnectTool.Views.Pages
                         section = CreateSection(title, level);
                     else
                     {
-                        var heading2 = CreateMarkdownText(title);
-                        heading2.FontWeight = FontWeights.Bold;
-                        heading2.FontSize = Math.Max(13, 19 - level);
-                        heading2.LineHeight = heading2.FontSize + 8;
-                        section.Children.Add(heading2);
+                        var subheading = CreateMarkdownText(title);
+                        subheading.FontWeight = FontWeights.Bold;
+                        subheading.FontSize = Math.Max(13, 19 - level);
+                        subheading.LineHeight = subheading.FontSize + 8;
+                        section.Children.Add(subheading);
                     }
                     continue;
                 }
@@ -274,7 +275,7 @@ namespace MinecraftConnectTool.Views.Pages
                     && ParseTableCells(rawLine).Count == ParseTableCells(lines[i + 1]).Count)
                 {
                     flushParagraph();
-                    var rows = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
+                    var rows = new List<List<string>>();
                     rows.Add(ParseTableCells(rawLine));
                     // Skips the header and separator. Rows continue until a blank line or a line
                     // without '|'. The step back makes up for the for-loop increment.
@@ -378,7 +379,7 @@ namespace MinecraftConnectTool.Views.Pages
             return cells.Count > 0 && cells.TrueForAll(cell => Regex.IsMatch(cell, @"^:?-{3,}:?$"));
         }
 
-        private static System.Collections.Generic.List<string> ParseTableCells(string line)
+        private static List<string> ParseTableCells(string line)
         {
             string value = line.Trim();
             if (value.StartsWith("|", StringComparison.Ordinal))
@@ -388,7 +389,7 @@ namespace MinecraftConnectTool.Views.Pages
                 && !value.EndsWith(@"\|", StringComparison.Ordinal))
                 value = value.Substring(0, value.Length - 1);
 
-            var cells = new System.Collections.Generic.List<string>();
+            var cells = new List<string>();
             var cell = new StringBuilder();
             int inlineCodeFence = 0;
             for (int i = 0; i < value.Length; i++)
@@ -428,7 +429,7 @@ namespace MinecraftConnectTool.Views.Pages
             return cells;
         }
 
-        private static Border CreateTable(System.Collections.Generic.List<System.Collections.Generic.List<string>> rows)
+        private static Border CreateTable(List<List<string>> rows)
         {
             var grid = new Grid();
             // The header row sets the column count. Shorter rows get empty cells, and extra cells
