@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MinecraftConnectTool.Tests;
 
-/// <summary>The job needs coturn on loopback, as .ci/run starts it.</summary>
+/// <summary>These tests need coturn on loopback, as .ci/run starts it.</summary>
 public class NatDetectionTests
 {
     [AvaloniaFact]
